@@ -10,7 +10,7 @@ namespace BingDailyImage {
     /// where it is saved.
     /// </summary>
     public class BDIData {
-        public object ImageJson;
+        public dynamic ImageJson;
         public string ImageDate = string.Empty;
         public string ImageTitle = string.Empty;
         public string ImageDescription = string.Empty;

@@ -35,7 +35,7 @@ namespace BingDailyImage {
         /// Order matters: settings are written after installation and before the start, so the
         /// first tick reads the values given here.
         /// </summary>
-        public static void InstallService(string saveFolder, int timeout, bool addText, TextPosition textPosition) {
+        public static void InstallService(string saveFolder, int timeout, bool addText, BingDailyImage.TextPosition textPosition) {
             if (IsServiceInstalled()) {
                 BingDailyImage.DisplayException(String.Format("Service {0} ({1}) is already installed.", Constants.BingDailyImageServiceName, Constants.BingDailyImageServiceDisplayName));
                 return;

@@ -135,8 +135,9 @@ namespace BingDailyImage
             var servicesToRun = new ServiceBase[] { new BingDailyImageService() };
 
             // The service control manager starts the process without a user session, so
-            // non-interactive means "run as a service" and no command line is parsed.
-            if (!Environment.UserInteractive)
+            // non-interactive means "run as a service" and no command line is parsed. Mono calls
+            // every process non-interactive, so there only a start by mono-service is a service.
+            if (Type.GetType("Mono.Runtime") == null ? !Environment.UserInteractive : Environment.GetCommandLineArgs()[0].EndsWith("mono-service.exe"))
             {
                 ServiceBase.Run(servicesToRun);
                 return;
@@ -413,8 +414,8 @@ namespace BingDailyImage
 
         public static void DisplayUsageHeader()
         {
-            // Unicode output is set so that characters like "…" in titles print correctly.
-            Console.OutputEncoding = Encoding.Unicode;
+            // UTF-8 output is set so that characters like "…" in titles print correctly.
+            Console.OutputEncoding = new UTF8Encoding(false);
 
             Console.WriteLine("\n" +
                 $"BingDailyImage v{Assembly.GetExecutingAssembly().GetName().Version.Major}.{Assembly.GetExecutingAssembly().GetName().Version.Minor} - " +
