@@ -42,7 +42,7 @@ namespace BingDailyImage
 
             using (WebClient wc = new WebClient())
             {
-                var url = $"https://www.bing.com/HPImageArchive.aspx?format=js&idx={daysBack}&n=1&mkt=en-US";
+                var url = $"{ConfigurationManager.AppSettings["BingUrl"]}/HPImageArchive.aspx?format=js&idx={daysBack}&n=1&mkt=en-US";
                 wc.Encoding = System.Text.Encoding.UTF8;
                 var rawJsonResponse = wc.DownloadString(url);
 
@@ -58,7 +58,7 @@ namespace BingDailyImage
             }
 
 
-            cvc.ImageUrlBase = $"https://www.bing.com{cvc.ImageJson.images[0].urlbase}";
+            cvc.ImageUrlBase = $"{ConfigurationManager.AppSettings["BingUrl"]}{cvc.ImageJson.images[0].urlbase}";
             var unformattedDate = (string)cvc.ImageJson.images[0].startdate;
 
             // startdate is read as eight digits laid out year, month, day. It is reshaped to
@@ -802,8 +802,9 @@ namespace BingDailyImage
                 if (argsList.Count - 1 > i)
                 {
                     // If the next word is not top or bottom, TryParse fails and sets the out value
-                    // to Top, not Bottom. With nothing after -t, the result stays Bottom.
-                    Enum.TryParse<TextPosition>(argsList[i + 1], true, out defaultValue);
+                    // to Top, so Bottom is set again. With nothing after -t, the result stays Bottom.
+                    if (!Enum.TryParse<TextPosition>(argsList[i + 1], true, out defaultValue))
+                        defaultValue = TextPosition.Bottom;
                 }
             }
 

@@ -5,7 +5,7 @@ namespace BingDailyImage.Tests {
     public class CommandLineTests {
         [Fact]
         public void NoOptionsPrintsUsageScreen() {
-            var output = Run.Program(null);
+            var output = Run.Program("", Run.NewFolder());
             Assert.Contains("BingDailyImage v1.0 - Download desktop wallpaper images from Bing\nCopyright © 2026, Example Author", output);
             Assert.Contains("Usage: BingDailyImage [-c] [-d [days]] [-f folder] [-t [top|bottom]] [-b]", output);
             Assert.Contains("-s query       Queries BingDailyImage service state", output);

@@ -1,19 +1,54 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
 namespace BingDailyImage.Tests {
     /// <summary>
-    /// Starts the built program under Mono, as a user does, and returns what it printed.
+    /// Starts the built program under Mono, as a user does, from a folder of its own whose config
+    /// is the tests' App.config, so that it fetches from the Bing stand-in.
     /// </summary>
     static class Run {
-        public static string Exe => typeof(BingDailyImage).Assembly.Location;
+        static readonly Lazy<string> programFolder = new Lazy<string>(() => {
+            var folder = NewFolder();
+            var built = AppDomain.CurrentDomain.BaseDirectory;
+            File.Copy(Path.Combine(built, "BingDailyImage.exe"), Path.Combine(folder, "BingDailyImage.exe"));
+            File.Copy(Path.Combine(built, "Newtonsoft.Json.dll"), Path.Combine(folder, "Newtonsoft.Json.dll"));
+            File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(folder, "BingDailyImage.exe.config"));
+            return folder;
+        });
 
-        public static string Program(string arguments, string workingDirectory = null) {
-            var start = new ProcessStartInfo("mono", $"\"{Exe}\" {arguments}") {
+        public static string ProgramFolder => programFolder.Value;
+
+        public static string Today => DateTime.Now.ToString("yyyy-MM-dd");
+
+        public static string NewFolder() {
+            var folder = Path.Combine(Path.GetTempPath(), "bdi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static string RepoFile(string path) {
+            var folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs"))) {
+                folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+            }
+            return Path.Combine(folder, path);
+        }
+
+        /// <summary>
+        /// Runs the program in home, which is also its HOME, and returns what it printed.
+        /// </summary>
+        public static string Program(string arguments, string home, IDictionary<string, string> environment = null) {
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(ProgramFolder, "BingDailyImage.exe")}\" {arguments}") {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(Exe),
+                WorkingDirectory = home,
             };
+            start.EnvironmentVariables["HOME"] = home;
+            foreach (var variable in environment ?? new Dictionary<string, string>()) {
+                start.EnvironmentVariables[variable.Key] = variable.Value;
+            }
             using (var process = Process.Start(start)) {
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
