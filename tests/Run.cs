@@ -40,7 +40,11 @@ namespace BingDailyImage.Tests {
         /// Runs the program in home, which is also its HOME, and returns what it printed.
         /// </summary>
         public static string Program(string arguments, string home, IDictionary<string, string> environment = null) {
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(ProgramFolder, "BingDailyImage.exe")}\" {arguments}") {
+            return Command("mono", $"\"{Path.Combine(ProgramFolder, "BingDailyImage.exe")}\" {arguments}", home, environment);
+        }
+
+        public static string Command(string file, string arguments, string home, IDictionary<string, string> environment = null) {
+            var start = new ProcessStartInfo(file, arguments) {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 WorkingDirectory = home,
