@@ -62,10 +62,11 @@ namespace BingDailyImage {
                 string sErrorMessage = string.Empty;
                 sErrorMessage += string.Format("Beginning work. Save folder is '{0}'.\n", savefolder);
 
-                // This only adds a message to the log text; RunFromService is still called with
-                // the missing folder.
+                // Without the save folder there is nothing to do: the log says why and the work ends.
                 if (Directory.Exists(savefolder) == false) {
                     sErrorMessage += "Target directory does not exist. Exiting work.\n";
+                    EventLog.WriteEntry(sErrorMessage, EventLogEntryType.Information);
+                    return;
                 }
 
                 // Marks the download as a region where an abort or failure may affect more than

@@ -534,8 +534,9 @@ namespace BingDailyImage
             TextPosition textPosition = TextPosition.Bottom;
 
             // The enum is stored by its name. If TryParse fails, it sets the out value to
-            // default(TextPosition), which is Top, not the Bottom assigned above.
-            Enum.TryParse<TextPosition>(Convert.ToString(serviceKey.GetValue("TextPosition")), true, out textPosition);
+            // default(TextPosition), which is Top, so the Bottom assigned above is set again.
+            if (!Enum.TryParse<TextPosition>(Convert.ToString(serviceKey.GetValue("TextPosition")), true, out textPosition))
+                textPosition = TextPosition.Bottom;
 
             return textPosition;
         }

@@ -20,6 +20,18 @@ namespace BingDailyImage.Tests {
 
         public static string ProgramFolder => programFolder.Value;
 
+        /// <summary>
+        /// Mono's store for HKEY_LOCAL_MACHINE, here and in the programs that the tests start, so
+        /// that the tests leave the machine's own store alone.
+        /// </summary>
+        static readonly Lazy<string> machineRegistry = new Lazy<string>(() => {
+            var folder = NewFolder();
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", folder);
+            return folder;
+        });
+
+        public static string MachineRegistry => machineRegistry.Value;
+
         public static string Today => DateTime.Now.ToString("yyyy-MM-dd");
 
         public static string NewFolder() {
