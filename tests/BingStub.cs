@@ -28,8 +28,13 @@ namespace BingDailyImage.Tests {
             }
         }
 
+        /// <summary>
+        /// The server is gone already when another one held the port, and that one served.
+        /// </summary>
         public void Dispose() {
-            server.Kill();
+            if (!server.HasExited) {
+                server.Kill();
+            }
             server.WaitForExit();
         }
     }
