@@ -126,7 +126,11 @@ namespace BingDailyImage
 
             using (var webResponse = (HttpWebResponse)webRequest.GetResponse())
             {
-                return System.Drawing.Image.FromStream(webResponse.GetResponseStream());
+                // GDI+ reads from the image's stream for as long as the image lives, so the body is
+                // copied into a stream that outlives the response.
+                var imageStream = new MemoryStream();
+                webResponse.GetResponseStream().CopyTo(imageStream);
+                return System.Drawing.Image.FromStream(imageStream);
             }
         }
 
