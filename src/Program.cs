@@ -298,7 +298,8 @@ namespace BingDailyImage
                                     Console.WriteLine($"Image title: {fileData.ImageTitle}");
                                     Console.WriteLine($"Image description: {fileData.ImageDescription}");
 
-                                    SaveBackground(DownloadBackground(fileData), fileData, addText, textPosition);
+                                    using (var background = DownloadBackground(fileData))
+                                        SaveBackground(background, fileData, addText, textPosition);
                                 }
                                 catch (Exception exception)
                                 {
@@ -352,17 +353,24 @@ namespace BingDailyImage
             string log = string.Empty;
             for (int daysBack = 14; daysBack >= 0; daysBack--)
             {
-                // Unlike the console loop, there is no try here. One failed day throws out of the
-                // method, and later days are skipped for this run.
-                var fileData = GetJson(daysBack, saveFolder);
-                // Days whose PNG already exists are not downloaded again, so repeated runs only
-                // fill in what is missing.
-                if (File.Exists(fileData.SavePath))
-                    log += $"Checked for {fileData.ImageDate}. Background already exists.\n";
-                else
+                // As in the console loop, a failure for one day is logged and the loop moves on.
+                try
                 {
-                    log += $"Checked for {fileData.ImageDate}. Downloading background.\n";
-                    SaveBackground(DownloadBackground(fileData), fileData, addText, textPosition);
+                    var fileData = GetJson(daysBack, saveFolder);
+                    // Days whose PNG already exists are not downloaded again, so repeated runs only
+                    // fill in what is missing.
+                    if (File.Exists(fileData.SavePath))
+                        log += $"Checked for {fileData.ImageDate}. Background already exists.\n";
+                    else
+                    {
+                        log += $"Checked for {fileData.ImageDate}. Downloading background.\n";
+                        using (var background = DownloadBackground(fileData))
+                            SaveBackground(background, fileData, addText, textPosition);
+                    }
+                }
+                catch (Exception exception)
+                {
+                    log += $"{exception.Message}\n";
                 }
             }
 

@@ -61,6 +61,15 @@ namespace BingDailyImage.Tests {
 
             var secondPass = BingDailyImage.RunFromService(folder, false, BingDailyImage.TextPosition.Bottom);
             Assert.Equal(15, Regex.Matches(secondPass, @"Checked for \d{4}-\d\d-\d\d\. Background already exists\.").Count);
+
+            // A day that fails, here the oldest on saving, leaves the days after it to be fetched.
+            var oldest = Path.Combine(folder, $"{DateTime.Now.AddDays(-14):yyyy-MM-dd}.png");
+            File.Delete(oldest);
+            Directory.CreateDirectory(oldest);
+            File.Delete(Path.Combine(folder, $"{Run.Today}.png"));
+            var thirdPass = BingDailyImage.RunFromService(folder, false, BingDailyImage.TextPosition.Bottom);
+            Assert.Equal(13, Regex.Matches(thirdPass, @"Background already exists\.").Count);
+            Assert.True(File.Exists(Path.Combine(folder, $"{Run.Today}.png")));
         }
 
         [Fact]
