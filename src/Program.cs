@@ -651,9 +651,14 @@ namespace BingDailyImage
             Rectangle descRect = new Rectangle((image.Width - descWidth) / 2, titleRect.Y + titleRect.Height, descWidth, descHeight);
 
             // Draw rectangle, image title and description
-            gDrawer.FillRectangle(new SolidBrush(Color.FromArgb(128, Color.Black)), bgTextRect);
+            using (var bgTextBrush = new SolidBrush(Color.FromArgb(128, Color.Black)))
+                gDrawer.FillRectangle(bgTextBrush, bgTextRect);
             gDrawer.DrawString(data.ImageTitle, titleFont, Brushes.White, titleRect);
             gDrawer.DrawString(data.ImageDescription, descriptionFont, Brushes.WhiteSmoke, descRect);
+
+            titleFont.Dispose();
+            descriptionFont.Dispose();
+            gDrawer.Dispose();
         }
 
         /// <summary>
