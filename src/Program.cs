@@ -728,23 +728,23 @@ namespace BingDailyImage
                 switch (style)
                 {
                     case PicturePosition.Tile:
-                        key.SetValue("PicturePosition", "0");
+                        key.SetValue("WallpaperStyle", "0");
                         key.SetValue("TileWallpaper", "1");
                         break;
                     case PicturePosition.Center:
-                        key.SetValue("PicturePosition", "0");
+                        key.SetValue("WallpaperStyle", "0");
                         key.SetValue("TileWallpaper", "0");
                         break;
                     case PicturePosition.Stretch:
-                        key.SetValue("PicturePosition", "2");
+                        key.SetValue("WallpaperStyle", "2");
                         key.SetValue("TileWallpaper", "0");
                         break;
                     case PicturePosition.Fit:
-                        key.SetValue("PicturePosition", "6");
+                        key.SetValue("WallpaperStyle", "6");
                         key.SetValue("TileWallpaper", "0");
                         break;
                     case PicturePosition.Fill:
-                        key.SetValue("PicturePosition", "10");
+                        key.SetValue("WallpaperStyle", "10");
                         key.SetValue("TileWallpaper", "0");
                         break;
                 }

@@ -18,7 +18,7 @@ namespace BingDailyImage.Tests {
             Assert.Contains("Setting destop background... Done.", output);
             Assert.Equal($"pics/{Run.Today}.png\n", File.ReadAllText(Path.Combine(home, ".wallpaper")));
             var values = XDocument.Load(Path.Combine(home, ".mono/registry/CurrentUser/control panel/desktop/values.xml")).Root.Elements("value");
-            Assert.Equal("10", values.Single(value => (string)value.Attribute("name") == "PicturePosition").Value);
+            Assert.Equal("10", values.Single(value => (string)value.Attribute("name") == "WallpaperStyle").Value);
             Assert.Equal("0", values.Single(value => (string)value.Attribute("name") == "TileWallpaper").Value);
         }
     }
