@@ -13,6 +13,7 @@ namespace BingDailyImage {
         System.ComponentModel.IContainer components;
         Thread processThread = null;
         bool stopRequested = false;
+        bool paused = false;
         /// <summary>
         /// The first tick fires 10 seconds after OnStart; each tick then replaces the interval with
         /// the registry timeout, so later runs follow that value.
@@ -100,6 +101,7 @@ namespace BingDailyImage {
         protected override void OnPause() {
             EventLog.WriteEntry(String.Format("Service event: OnPause(), processing timer stopped."), EventLogEntryType.Information);
             this.timer.Stop();
+            this.paused = true;
         }
 
         protected override void OnContinue() {
@@ -109,6 +111,7 @@ namespace BingDailyImage {
             // Continue instead of waiting a full registry timeout.
             this.timer.Interval = defaultTimerTimeout;
             this.timer.Start();
+            this.paused = false;
         }
 
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus) {
@@ -124,6 +127,10 @@ namespace BingDailyImage {
                 case PowerBroadcastStatus.ResumeSuspend:
                 case PowerBroadcastStatus.PowerStatusChange:
                 case PowerBroadcastStatus.ResumeAutomatic:
+                    // A paused service keeps its timer stopped until OnContinue starts it.
+                    if (this.paused) {
+                        break;
+                    }
                     EventLog.WriteEntry(String.Format("Service event: OnPowerStatus({0}), processing timer started.", powerStatus), EventLogEntryType.Information);
                     // After a resume or power change, work runs again about 10 seconds later; the
                     // registry interval is restored by the next tick.
