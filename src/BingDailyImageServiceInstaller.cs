@@ -65,11 +65,12 @@ namespace BingDailyImage {
             }
             BingDailyImage.DisplayNotification(String.Format("Starting service {0} ({1})..", Constants.BingDailyImageServiceName, Constants.BingDailyImageServiceDisplayName));
 
-            ServiceController serviceController = new ServiceController(Constants.BingDailyImageServiceName);
-            serviceController.Start();
-            // Waits at most 30 seconds; on timeout WaitForStatus throws, and this method does not
-            // catch it.
-            serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30.0));
+            using (ServiceController serviceController = new ServiceController(Constants.BingDailyImageServiceName)) {
+                serviceController.Start();
+                // Waits at most 30 seconds; on timeout WaitForStatus throws, and this method does not
+                // catch it.
+                serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30.0));
+            }
 
             BingDailyImage.DisplayNotification(String.Format("Service started."));
         }
@@ -85,11 +86,12 @@ namespace BingDailyImage {
             }
             BingDailyImage.DisplayNotification(String.Format("Stopping service {0} ({1})..", Constants.BingDailyImageServiceName, Constants.BingDailyImageServiceDisplayName));
 
-            ServiceController serviceController = new ServiceController(Constants.BingDailyImageServiceName);
-            serviceController.Stop();
-            // Waits at most 30 seconds for Stopped; on timeout WaitForStatus throws and the
-            // uninstall that called it does not go on.
-            serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30.0));
+            using (ServiceController serviceController = new ServiceController(Constants.BingDailyImageServiceName)) {
+                serviceController.Stop();
+                // Waits at most 30 seconds for Stopped; on timeout WaitForStatus throws and the
+                // uninstall that called it does not go on.
+                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30.0));
+            }
 
             BingDailyImage.DisplayNotification(String.Format("Service stopped."));
         }
