@@ -38,7 +38,7 @@ namespace BingDailyImage
         /// </summary>
         private static BDIData GetJson(int daysBack, string saveFolder)
         {
-            var cvc = new BDIData();
+            var data = new BDIData();
 
             using (WebClient wc = new WebClient())
             {
@@ -46,10 +46,10 @@ namespace BingDailyImage
                 wc.Encoding = System.Text.Encoding.UTF8;
                 var rawJsonResponse = wc.DownloadString(url);
 
-                cvc.ImageJson = JsonConvert.DeserializeObject<Object>(rawJsonResponse);
+                data.ImageJson = JsonConvert.DeserializeObject<Object>(rawJsonResponse);
             }
 
-            if (cvc.ImageJson == null)
+            if (data.ImageJson == null)
             {
 
                 // This is thrown only when the response body deserializes to null. A missing
@@ -58,39 +58,39 @@ namespace BingDailyImage
             }
 
 
-            cvc.ImageUrlBase = $"{ConfigurationManager.AppSettings["BingUrl"]}{cvc.ImageJson.images[0].urlbase}";
-            var unformattedDate = (string)cvc.ImageJson.images[0].startdate;
+            data.ImageUrlBase = $"{ConfigurationManager.AppSettings["BingUrl"]}{data.ImageJson.images[0].urlbase}";
+            var unformattedDate = (string)data.ImageJson.images[0].startdate;
 
             // startdate is read as eight digits laid out year, month, day. It is reshaped to
             // yyyy-MM-dd, which also names the saved file.
-            cvc.ImageDate = $"{unformattedDate.Substring(0, 4)}-{unformattedDate.Substring(4, 2)}-{unformattedDate.Substring(6, 2)}";
+            data.ImageDate = $"{unformattedDate.Substring(0, 4)}-{unformattedDate.Substring(4, 2)}-{unformattedDate.Substring(6, 2)}";
 
-            Console.WriteLine($"Downloading Bing Image of the Day for {cvc.ImageDate}.");
+            Console.WriteLine($"Downloading Bing Image of the Day for {data.ImageDate}.");
 
-            var fullDescription = (string)cvc.ImageJson.images[0].copyright;
-            cvc.ImageTitle = fullDescription.Substring(0, fullDescription.IndexOf(" ("));
+            var fullDescription = (string)data.ImageJson.images[0].copyright;
+            data.ImageTitle = fullDescription.Substring(0, fullDescription.IndexOf(" ("));
             // The description is the "desc" of every hotspot joined with spaces. With no hotspots
             // it stays null, and the Trim below throws.
-            var hsArrayCount = cvc.ImageJson.images[0].hs.Count;
+            var hsArrayCount = data.ImageJson.images[0].hs.Count;
             for (int i = 0; i < hsArrayCount; ++i)
             {
-                cvc.ImageDescription += (string)cvc.ImageJson.images[0].hs[i].desc + " ";
+                data.ImageDescription += (string)data.ImageJson.images[0].hs[i].desc + " ";
             }
 
 
             // "..." must become "…" before ". " is split, or an ellipsis followed by a space would
             // be broken across lines. Sentences and colons each end a caption line.
-            cvc.ImageDescription = cvc.ImageDescription
+            data.ImageDescription = data.ImageDescription
                 .Trim()
                 .Replace("...", "…")
                     .Replace(". ", ".\n")
                     .Replace(": ", ":\n");
 
-            cvc.ImageTitle = cvc.ImageTitle.Trim();
+            data.ImageTitle = data.ImageTitle.Trim();
 
-            cvc.SavePath = Path.Combine(saveFolder, $"{cvc.ImageDate}.png");
+            data.SavePath = Path.Combine(saveFolder, $"{data.ImageDate}.png");
 
-            return cvc;
+            return data;
         }
 
         /// <summary>
