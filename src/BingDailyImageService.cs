@@ -60,24 +60,24 @@ namespace BingDailyImage {
                 var addText = BingDailyImage.RegistryReadAddText();
                 var textPosition = BingDailyImage.RegistryReadTextPosition();
 
-                string sErrorMessage = string.Empty;
-                sErrorMessage += string.Format("Beginning work. Save folder is '{0}'.\n", savefolder);
+                string logMessage = string.Empty;
+                logMessage += string.Format("Beginning work. Save folder is '{0}'.\n", savefolder);
 
                 // Without the save folder there is nothing to do: the log says why and the work ends.
                 if (Directory.Exists(savefolder) == false) {
-                    sErrorMessage += "Target directory does not exist. Exiting work.\n";
-                    EventLog.WriteEntry(sErrorMessage, EventLogEntryType.Information);
+                    logMessage += "Target directory does not exist. Exiting work.\n";
+                    EventLog.WriteEntry(logMessage, EventLogEntryType.Information);
                     return;
                 }
 
                 // Marks the download as a region where an abort or failure may affect more than
                 // this thread, so the host can treat it accordingly.
                 Thread.BeginCriticalRegion();
-                sErrorMessage += BingDailyImage.RunFromService(savefolder, addText, textPosition);
+                logMessage += BingDailyImage.RunFromService(savefolder, addText, textPosition);
                 Thread.EndCriticalRegion();
 
-                sErrorMessage += "Work done.";
-                EventLog.WriteEntry(sErrorMessage, EventLogEntryType.Information);
+                logMessage += "Work done.";
+                EventLog.WriteEntry(logMessage, EventLogEntryType.Information);
 
             } catch (ThreadAbortException th) {
                 EventLog.WriteEntry(String.Format("Thread aborted during processing.\n\nReason: {0}", th.Message), EventLogEntryType.Error);
