@@ -351,7 +351,7 @@ namespace BingDailyImage
             // Service run: checks today and the 14 days before it, oldest first, which makes 15
             // requests.
             string log = string.Empty;
-            for (int daysBack = 14; daysBack >= 0; daysBack--)
+            for (int daysBack = Constants.BingDailyImageDefaultDaysBack; daysBack >= 0; daysBack--)
             {
                 // As in the console loop, a failure for one day is logged and the loop moves on.
                 try
@@ -496,7 +496,7 @@ namespace BingDailyImage
 
             serviceKey.SetValue("Folder", saveFolder);
             // The timeout is stored in milliseconds, with a floor of 60000 (one minute).
-            serviceKey.SetValue("Timeout", Math.Max(timeout, 60000));
+            serviceKey.SetValue("Timeout", Math.Max(timeout, Constants.BingDailyImageServiceDefaultTimeout));
             serviceKey.SetValue("AddText", addText);
             serviceKey.SetValue("TextPosition", textPosition);
         }
@@ -522,7 +522,7 @@ namespace BingDailyImage
             var serviceKey = requestResponseKey.OpenSubKey("bdiwallsvc", true);
             // The same one-minute floor is applied again on read, so a hand-edited smaller value
             // is still raised to 60000.
-            return Math.Max(Convert.ToInt32(serviceKey.GetValue("Timeout")), 60000);
+            return Math.Max(Convert.ToInt32(serviceKey.GetValue("Timeout")), Constants.BingDailyImageServiceDefaultTimeout);
         }
 
         public static Boolean RegistryReadAddText()
@@ -794,7 +794,7 @@ namespace BingDailyImage
         public static Int32 GetCommandLineDValue(List<String> argsList)
         {
             var command = "-d";
-            var defaultValue = 14;
+            var defaultValue = Constants.BingDailyImageDefaultDaysBack;
 
             if (argsList.Contains(command))
             {
@@ -803,7 +803,7 @@ namespace BingDailyImage
                 // number follows, it is returned as is, including 0 or a negative value. A
                 // negative value makes the download loop run zero times.
                 if (argsList.Count - 1 > i && Int32.TryParse(argsList[i + 1], out defaultValue) == false)
-                    return 14;
+                    return Constants.BingDailyImageDefaultDaysBack;
 
             }
             return defaultValue;
