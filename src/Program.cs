@@ -173,7 +173,7 @@ namespace BingDailyImage
                     {
                         // GetCommandLineDValue returns 14 when -d has no number after it, or when
                         // the next argument is not a number.
-                        days = Convert.ToInt32(GetCommandLineDValue(argsList));
+                        days = GetCommandLineDValue(argsList);
                         downloadImage = true;
                     }
 
